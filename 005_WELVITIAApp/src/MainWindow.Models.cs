@@ -1,0 +1,38 @@
+using System.Text.Json;
+using Windows.UI;
+using Windows.UI.Text;
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using WELVITIA.Core;
+
+namespace WELVITIA.App;
+
+public sealed partial class MainWindow
+{
+  /// <summary>
+  /// Any index other than 1 or 2 is saved as "system", which ApplyTheme treats as the Windows
+  /// default.
+  /// </summary>
+  private void SelectedThemeChanged(object sender, SelectionChangedEventArgs __)
+  {
+    Save(client.Preferences with
+    {
+      Theme = ((ComboBox)sender).SelectedIndex switch
+      {
+        1 => "light",
+        2 => "dark",
+        _ => "system",
+      },
+    });
+    ApplyTheme();
+  }
+
+  private Task Diagnostics()
+  {
+    Alert("Версия 1.0.8 · Служба: " + (client.ServiceAvailable ? "доступна" : "недоступна") + " · Статус: " + TrayIcon.StateText(client.Status.State) + " · Код: " + (client.LastDiagnostic ?? "ok"), false);
+    return Task.CompletedTask;
+  }
+}
