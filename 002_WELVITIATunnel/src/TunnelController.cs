@@ -103,7 +103,7 @@ public sealed class TunnelController
             // restarts keep the same value.
             if (status.State == TunnelState.Connected && connection?.ConnectedSinceUnix == 0)
             {
-                connection = connection.Value with { ConnectedSinceUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
+                connection = connection with { ConnectedSinceUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
                 MachineStore.WriteConnection(connection);
             }
             return status with { ConnectedSinceUnix = connection?.ConnectedSinceUnix ?? 0 };

@@ -62,7 +62,7 @@ public static class BoundedMessages
     {
         if (line.Length > Limit) throw new InvalidDataException("Protocol frame too large");
         // The strict parse runs first and is disposed at once; only its checks matter here.
-        using var _ = StrictJson.Parse(line);
+        StrictJson.Parse(line).Dispose();
         ServiceRequest request = JsonSerializer.Deserialize<ServiceRequest>(line, Strict) ?? throw new InvalidDataException("Missing protocol request");
         if (request.Operation is not ("status" or "connect" or "disconnect")) throw new ArgumentException("Unsupported operation");
         if (request.Operation == "connect")

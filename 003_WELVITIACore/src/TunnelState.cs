@@ -1,4 +1,9 @@
 namespace WELVITIA.Core;
+/// <summary>
+/// Reconnecting is its own state, distinct from Connecting, for a dropped tunnel being restored.
+/// The service names two of these states otherwise: Degraded is Reconnecting and Faulted is Error.
+/// </summary>
+public enum TunnelState{Disconnected,Connecting,Connected,Reconnecting,Error,Degraded=Reconnecting,Faulted=Error}
 public sealed record TunnelStatus(TunnelState State, long ReceivedBytes = 0L, long SentBytes = 0L, long LastHandshakeUnix = 0L, string? ErrorCode = null, long ConnectedSinceUnix = 0L);
 public sealed record ServiceRequest(string Operation, TunnelProfile? Profile = null, string? PrivateKey = null);
 public sealed record ServiceResponse(bool Ok, TunnelStatus Status, string? ErrorCode = null);

@@ -4,6 +4,7 @@ using System.ServiceProcess;
 using System.Security.Principal;
 using Microsoft.Win32;
 using WELVITIA.Tunnel;
+using TimeoutException = System.TimeoutException;
 
 internal static class Setup
 {
