@@ -31,6 +31,7 @@ public sealed class Client : IDisposable
     readonly SemaphoreSlim operation = new(1, 1);
     public bool ServiceAvailable { get; private set; }
     public string LastDiagnostic { get; private set; }
+    string registrationPassword;
     public DeviceIdentity Identity(string email) => store.ForAccount(email).GetOrCreateIdentity();
 
     /// <summary>
@@ -95,14 +96,32 @@ public sealed class Client : IDisposable
     public Task<JsonElement> StartVerificationAsync(string email) =>
         api.StartVerificationAsync(email);
 
+    /// <summary>
+    /// Starts the e-mail verification and keeps the password for VerifyRegistrationAsync; returns
+    /// the challenge that the code confirms.
+    /// </summary>
+    public async Task<string> RegisterAsync(string email, string password, bool consent)
+    {
+        if (!consent) throw new InvalidOperationException();
+        var result = await StartVerificationAsync(email);
+        registrationPassword = password;
+        return result.GetProperty("challenge").GetString()
+               ?? throw new InvalidDataException();
+    }
+
+    public Task VerifyRegistrationAsync(string email, string challenge, string code) =>
+        RegisterAsync(email, registrationPassword ?? throw new InvalidOperationException(),
+                      challenge, code);
+
     public Task<JsonElement> CheckUpdateAsync() =>
         api.VersionAsync(Version);
 
-    public Task<JsonElement> StartResetAsync(string email) =>
-        api.StartPasswordResetAsync(email);
+    public async Task<string> RequestPasswordResetAsync(string email) =>
+        (await api.StartPasswordResetAsync(email)).GetProperty("challenge").GetString()
+        ?? throw new InvalidDataException();
 
-    public Task<JsonElement> CompleteResetAsync(string email, string challenge,
-                                                string code, string password) =>
+    public Task<JsonElement> CompletePasswordResetAsync(string email, string challenge,
+                                                        string code, string password) =>
         api.CompletePasswordResetAsync(email, challenge, code, password);
 
     /// <summary>

@@ -494,7 +494,14 @@ public sealed partial class MainWindow : Window
   {
     if (mode == "login")
     {
-      await client.SignInAsync(email.Trim(), password);
+      // A full device limit lets the user pick one of the account's devices to replace; a cancel
+      // there leaves the user signed out.
+      try { await client.LoginAsync(email.Trim(), password); }
+      catch (VpnApiException error) when (error.StatusCode == System.Net.HttpStatusCode.Conflict && S(error.Detail, "code") == "device_limit")
+      {
+        if (await ChooseReplacementAsync(F(error.Detail, "devices")) is not { } replacement) { return; }
+        await client.LoginAsync(email.Trim(), password, replacement);
+      }
       // The credential is written after sign-in succeeds, so a failed attempt never overwrites a
       // stored one.
       SavedCredential.Write(email, password, client.Preferences.SavePassword);
