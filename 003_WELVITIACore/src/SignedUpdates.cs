@@ -35,7 +35,7 @@ public static class SignedUpdates{
    var text=Encoding.UTF8.GetString(payload);StrictJson.Parse(text).Dispose();
    var release=JsonSerializer.Deserialize<WindowsRelease>(text,Json)??throw new InvalidDataException("Missing release");
    if(release.Sequence<key.MinimumSequence||release.Sequence>key.MaximumSequence)throw new InvalidDataException("Release sequence outside the key's range");
-   if(!System.Version.TryParse(release.Version,out _)||!Uri.IsWellFormedUriString(release.Url,UriKind.Absolute)||release.Sha256?.Length!=64||release.Size<=0)throw new InvalidDataException("Invalid release");
+   if(!System.Version.TryParse(release.Version,out _)||!Uri.IsWellFormedUriString(release.Url,UriKind.Absolute)||release.Sha256?.Length!=64||release.Size<0)throw new InvalidDataException("Invalid release");
    _=Convert.FromHexString(release.Sha256);
    return release with{SignedEnvelope=envelope};
   }

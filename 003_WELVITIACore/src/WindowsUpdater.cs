@@ -16,7 +16,7 @@ public sealed record WindowsRelease(string Version,string Url,string Sha256,long
  /// </summary>
  public bool IsNewerThan(string current)=>new Version(Version)>new Version(current);}
 public sealed class WindowsUpdater:IDisposable{
- public const string ManifestUrl="https://service.example/downloads/windows/windows-release.json";
+ public static string ManifestUrl=>new Uri(VpnApi.Service,"downloads/windows/windows-release.json").ToString();
  private readonly HttpClient http;private readonly IReadOnlyDictionary<string,UpdatePublicKey> trustedKeys;private readonly string currentVersion;private readonly Func<long> readSequence;private readonly Action<long> saveSequence;private string? verifiedPath;private FileStream? downloadLease;
  public WindowsUpdater(HttpMessageHandler? handler=null,string currentVersion="1.0.8",Func<long>? readSequence=null,Action<long>? saveSequence=null,IReadOnlyDictionary<string,UpdatePublicKey>? trustedKeys=null){this.trustedKeys=trustedKeys??SignedUpdates.EmbeddedKeys();this.currentVersion=currentVersion;this.readSequence=readSequence??(()=>8);this.saveSequence=saveSequence??(_=>{});http=new HttpClient(handler??new HttpClientHandler{AllowAutoRedirect=false});http.Timeout=TimeSpan.FromMinutes(10);}
  public async Task<WindowsRelease> CheckAsync(CancellationToken cancellation=default){
