@@ -15,6 +15,11 @@ namespace WELVITIA.Core;
 public sealed class VpnApi : IDisposable {
  private static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web);
  /// <summary>
+ /// The service's base address: the environment variable VPNRZ_SERVICE where it is set (such as
+ /// http://127.0.0.1:5080/), else the production host.
+ /// </summary>
+ internal static Uri Service=>new(Environment.GetEnvironmentVariable("VPNRZ_SERVICE") is {Length:>0} service?service:"https://service.example/");
+ /// <summary>
  /// Redirects are not followed, so a 3xx reply reaches SendAsync as a failure instead of being
  /// resent to another host with the Authorization header.
  /// </summary>
@@ -23,11 +28,6 @@ public sealed class VpnApi : IDisposable {
  /// A null or empty token removes the Authorization header rather than sending an empty bearer
  /// value.
  /// </summary>
- /// <summary>
- /// The service's base address: the environment variable VPNRZ_SERVICE where it is set (such as
- /// http://127.0.0.1:5080/), else the production host.
- /// </summary>
- internal static Uri Service=>new(Environment.GetEnvironmentVariable("VPNRZ_SERVICE") is {Length:>0} service?service:"https://service.example/");
  public void SetSession(string token)=>http.DefaultRequestHeaders.Authorization=string.IsNullOrEmpty(token)?null:new AuthenticationHeaderValue("Bearer",token);
  public async Task<JsonElement> LoginAsync(string email,string password,string publicKey,string replacementId=null,CancellationToken cancellation=default)=>await SendAsync(HttpMethod.Post,"auth/login",new{email,password,client_public_key=publicKey,client_platform="windows",client_name=Environment.MachineName,replacement_id=replacementId},cancellation);
  /// <summary>
