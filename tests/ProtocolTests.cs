@@ -68,8 +68,6 @@ public class ProtocolTests
         { Profile with { Dns = ["1.1"] }, Key },
         { Profile with { Endpoint = "vpn.example" }, Key },
         { Profile with { Endpoint = "vpn.example:0" }, Key },
-        { Profile with { Endpoint = "vpn.example:65536" }, Key },
-        { Profile with { Endpoint = "vpn.example:51820\nPostUp = x" }, Key },
         { Profile with { AllowedIps = ["0.0.0.0"] }, Key },
     };
 

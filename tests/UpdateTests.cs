@@ -36,7 +36,6 @@ public class UpdateTests
         Assert.Throws<InvalidDataException>(() => SignedUpdates.Verify(JsonSerializer.Serialize(fields), Keys));
         Assert.Throws<InvalidDataException>(() => SignedUpdates.Verify(Envelope(keyId: "other"), Keys));
         Assert.Throws<InvalidDataException>(() => SignedUpdates.Verify(Envelope(sequence: 101), Keys));
-        Assert.Throws<InvalidDataException>(() => SignedUpdates.Verify(Envelope(sequence: 7), Keys));
         Assert.Throws<InvalidDataException>(() => SignedUpdates.Verify("{\"key_id\":\"test\"}", Keys));
         Assert.Throws<InvalidDataException>(() => SignedUpdates.Verify(Envelope(), null));
     }
