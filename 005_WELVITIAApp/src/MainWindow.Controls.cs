@@ -24,9 +24,10 @@ public sealed partial class MainWindow
     };
     toggle.Toggled += (_, _) =>
     {
-      // A failed save leaves the switch in its new position, and only an alert is shown.
+      // After a failed save the page is drawn again from client.Preferences, so the switch goes
+      // back to the setting still in force.
       try { set(toggle.IsOn); }
-      catch { Alert("Не удалось сохранить настройку."); }
+      catch { Alert("Не удалось сохранить настройку."); Render(); }
     };
     return toggle;
   }

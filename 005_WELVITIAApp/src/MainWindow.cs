@@ -287,8 +287,7 @@ public sealed partial class MainWindow : Window
       observedSession = signedIn;
       code = password = "";
       if (!signedIn) { RestoreCredential(); }
-      page = "home";
-      Render();
+      Go("home");
       return;
     }
     // Only these pages show account data, so they alone re-render when the account revision
@@ -492,40 +491,42 @@ public sealed partial class MainWindow : Window
   /// </summary>
   private async Task AuthSubmitAsync()
   {
+    // Kept apart from password, which UpdateState clears as soon as the new session is seen.
+    var typedPassword = password;
     if (mode == "login")
     {
       // A full device limit lets the user pick one of the account's devices to replace; a cancel
       // there leaves the user signed out.
-      try { await client.LoginAsync(email.Trim(), password); }
+      try { await client.LoginAsync(email.Trim(), typedPassword); }
       catch (VpnApiException error) when (error.StatusCode == System.Net.HttpStatusCode.Conflict && S(error.Detail, "code") == "device_limit")
       {
         if (await ChooseReplacementAsync(F(error.Detail, "devices")) is not { } replacement) { return; }
-        await client.LoginAsync(email.Trim(), password, replacement);
+        await client.LoginAsync(email.Trim(), typedPassword, replacement);
       }
       // The credential is written after sign-in succeeds, so a failed attempt never overwrites a
       // stored one.
-      SavedCredential.Write(email, password, client.Preferences.SavePassword);
+      SavedCredential.Write(email, typedPassword, client.Preferences.SavePassword);
     }
     else if (mode == "register")
     {
       if (!consent) { throw new UserError("Подтвердите условия использования и политику данных."); }
       challenge = await client.RegisterAsync(email.Trim(), password, true);
-      // The password is cleared here, so the later SavedCredential.Write in register_otp stores an
-      // empty password.
-      mode = "register_otp"; password = "";
+      mode = "register_otp";
+      Render();
       Alert("Код подтверждения отправлен на " + email.Trim() + ".", false);
     }
     else if (mode == "reset")
     {
       challenge = await client.RequestPasswordResetAsync(email.Trim());
       mode = "reset_otp";
+      Render();
       Alert("Код восстановления отправлен на " + email.Trim() + ".", false);
     }
     else if (mode == "register_otp")
     {
       await client.VerifyRegistrationAsync(email.Trim(), challenge, code.Trim());
-      SavedCredential.Write(email, password, client.Preferences.SavePassword);
-      password = "";
+      SavedCredential.Write(email, typedPassword, client.Preferences.SavePassword);
+      mode = "login"; password = "";
     }
     else
     {
@@ -533,6 +534,7 @@ public sealed partial class MainWindow : Window
       SavedCredential.Write(email, password, client.Preferences.SavePassword);
       // After a reset the form returns to login with the new password still filled in.
       mode = "login"; code = "";
+      Render();
     }
   }
 
