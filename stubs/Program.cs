@@ -31,6 +31,7 @@ api.MapGet("devices", (HttpContext context) => backend.Signed(context, backend.D
 api.MapDelete("devices/{id}", (HttpContext context, string id) => backend.Signed(context, session => backend.RemoveDevice(session, id)));
 api.MapGet("subscription/plans", (HttpContext context) => backend.Signed(context, _ => new { plans = new[] { new { id = "premium", device_limit = 5 } }, payments_enabled = false }));
 api.MapGet("vpn/profile", (HttpContext context, string server_name) => backend.Signed(context, session => backend.Profile(session, server_name)));
+api.MapGet("app/version", (string? current_version) => downloads.Check(current_version));
 app.MapGet("/downloads/windows/windows-release.json", (HttpRequest request) => downloads.Manifest($"{request.Scheme}://{request.Host}/downloads/windows/"));
 app.MapGet("/downloads/windows/{file}", (string file) => downloads.Installer(file));
 app.Run();
@@ -239,14 +240,16 @@ sealed class Backend(string endpoint)
 }
 
 /// <summary>
-/// The update manifest, signed with the development key for the installer given at start; with no
-/// installer it names version 1.0.8, so the app sees no update.
+/// The update manifest, signed with the development key for the installer given at start, and the
+/// version check that compares with it; with no installer it names version 1.0.8, so the app sees
+/// no update.
 /// </summary>
 sealed class Downloads(string? installer, string version)
 {
     const string FileName = "VPN-RZ-Setup.exe";
     readonly byte[] bytes = installer is null ? [] : File.ReadAllBytes(installer);
     readonly ECDsa key = LoadKey();
+    string Named => installer is null ? "1.0.8" : version;
 
     static ECDsa LoadKey()
     {
@@ -259,11 +262,15 @@ sealed class Downloads(string? installer, string version)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(new
         {
-            version = installer is null ? "1.0.8" : version, url = baseUrl + FileName, sha256 = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(),
+            version = Named, url = baseUrl + FileName, sha256 = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(),
             size = bytes.LongLength, sequence = 9, minimum_supported = "1.0.0",
         });
         return Results.Json(new { key_id = "development-2026", payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256)) });
     }
+
+    public IResult Check(string? current) => Version.TryParse(current, out var running)
+        ? Results.Json(new { version = Named, update_available = Version.Parse(Named) > running })
+        : Results.Json(new { detail = "invalid_version" }, statusCode: 400);
 
     public IResult Installer(string file) => installer is not null && file == FileName
         ? Results.Bytes(bytes, "application/octet-stream")
