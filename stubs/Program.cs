@@ -2,7 +2,8 @@
 // contract the client calls (../shared/API.md) from memory on 127.0.0.1: accounts, e-mail codes
 // (printed on this console instead of mailed), sessions, devices with the free limit of one, the
 // servers, the plans with payments off (there is no billing: nobody becomes premium), tunnel
-// profiles (no VPN gateway runs behind them) and the signed update manifest with its installer.
+// profiles (no VPN gateway runs behind them), the signed update manifest with its installer and
+// the version check against that manifest.
 // Settings: --urls (default http://127.0.0.1:5080), --endpoint for the profiles' endpoint
 // (default 127.0.0.1:51820), --installer FILE and --installer-version (default 1.0.9).
 using System.Security.Cryptography;
