@@ -14,19 +14,23 @@ public sealed partial class MainWindow
 {
   /// <summary>
   /// Any index other than 1 or 2 is saved as "system", which ApplyTheme treats as the Windows
-  /// default.
+  /// default. After a failed save the page is drawn again from client.Preferences, as Toggle does.
   /// </summary>
   private void SelectedThemeChanged(object sender, SelectionChangedEventArgs __)
   {
-    Save(client.Preferences with
+    try
     {
-      Theme = ((ComboBox)sender).SelectedIndex switch
+      Save(client.Preferences with
       {
-        1 => "light",
-        2 => "dark",
-        _ => "system",
-      },
-    });
+        Theme = ((ComboBox)sender).SelectedIndex switch
+        {
+          1 => "light",
+          2 => "dark",
+          _ => "system",
+        },
+      });
+    }
+    catch { Alert("Не удалось сохранить настройку."); Render(); return; }
     ApplyTheme();
   }
 

@@ -323,7 +323,7 @@ public sealed partial class MainWindow : Window
       var elapsed = client.Status.State == TunnelState.Connected && client.Status.ConnectedSinceUnix > 0
         ? TimeSpan.FromSeconds(Math.Max(0, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - client.Status.ConnectedSinceUnix))
         : TimeSpan.Zero;
-      elapsedText.Text = client.Status.State == TunnelState.Connected ? elapsed.ToString(@"hh\:mm\:ss") : "—";
+      elapsedText.Text = client.Status.State == TunnelState.Connected ? ((int)elapsed.TotalHours).ToString("00") + elapsed.ToString(@"\:mm\:ss") : "—";
     }
     if (trafficText is not null)
     {
