@@ -313,10 +313,9 @@ public sealed partial class MainWindow
     try
     {
       var store = new UserStore(null);
-      using var updater = new WindowsUpdater(null, "1.0.8", store.ReadUpdateSequence, store.SaveUpdateSequence);
+      using var updater = new WindowsUpdater(null, Client.Version, store.ReadUpdateSequence, store.SaveUpdateSequence);
       var release = await updater.CheckAsync();
-      // 1.0.8 must match the version in the WindowsUpdater constructor and the About text.
-      if (!release.IsNewerThan("1.0.8"))
+      if (!release.IsNewerThan(Client.Version))
       {
         if (manual) { Alert("Установлена актуальная версия.", false); }
         return;
@@ -437,7 +436,7 @@ public sealed partial class MainWindow
     var about = new StackPanel { Spacing = 10 };
     about.Children.Add(Brand());
     about.Children.Add(Eyebrow("О ПРИЛОЖЕНИИ"));
-    about.Children.Add(Text("VPN-RZ для Windows · 1.0.8", 20, true));
+    about.Children.Add(Text("VPN-RZ для Windows · " + Client.Version, 20, true));
     about.Children.Add(MutedText("Windows 10 22H2 / Windows 11 · x64", 14));
     about.Children.Add(ActionButton("Проверить обновления", () => CheckWindowsUpdateAsync(true), false));
     about.Children.Add(ActionButton("Диагностика", Diagnostics, false));

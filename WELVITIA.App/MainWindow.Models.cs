@@ -36,7 +36,7 @@ public sealed partial class MainWindow
 
   private Task Diagnostics()
   {
-    Alert("Версия 1.0.8 · Служба: " + (client.ServiceAvailable ? "доступна" : "недоступна") + " · Статус: " + TrayIcon.StateText(client.Status.State) + " · Код: " + (client.LastDiagnostic ?? "ok"), false);
+    Alert("Версия " + Client.Version + " · Служба: " + (client.ServiceAvailable ? "доступна" : "недоступна") + " · Статус: " + TrayIcon.StateText(client.Status.State) + " · Код: " + (client.LastDiagnostic ?? "ok"), false);
     return Task.CompletedTask;
   }
 }

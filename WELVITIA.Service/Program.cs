@@ -15,13 +15,13 @@ using Microsoft.Extensions.Logging;
 NativeRuntime.InitializeSafeSearch();
 if (args.SequenceEqual(new[] { "--native" }))
 {
-    Environment.ExitCode = NativeRuntime.Run(MachineStore.ReadConfig(), "WELVITIA-Tunnel") ? 0 : 1;
+    Environment.ExitCode = NativeRuntime.Run(MachineStore.ReadConfig(), TunnelController.TunnelServiceName) ? 0 : 1;
     return;
 }
 if (args.Length != 0) throw new ArgumentException("Unsupported service arguments");
 var builder = Host.CreateApplicationBuilder(args);
 builder.Logging.ClearProviders();
-builder.Services.AddWindowsService(options => options.ServiceName = "WELVITIA");
+builder.Services.AddWindowsService(options => options.ServiceName = TunnelController.BrokerServiceName);
 builder.Services.AddHostedService<Broker>();
 await builder.Build().RunAsync();
 
@@ -50,7 +50,7 @@ sealed class Broker : BackgroundService
             // With a single instance and FirstPipeInstance, creation fails if another process
             // already owns this pipe name, so a second copy of the service cannot serve the
             // channel.
-            server = NamedPipeServerStreamAcl.Create("WELVITIA.Control.v1", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance, 16384, 16384, security);
+            server = NamedPipeServerStreamAcl.Create(ServiceClient.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance, 16384, 16384, security);
             while (!stoppingToken.IsCancellationRequested)
             {
                 try
@@ -65,7 +65,7 @@ sealed class Broker : BackgroundService
                     using var reader = new StreamReader(server, Encoding.UTF8, true, -1, true);
                     using var readDeadline = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
                     readDeadline.CancelAfter(TimeSpan.FromSeconds(5));
-                    var line = await BoundedMessages.ReadLineAsync(reader, readDeadline.Token, 16384);
+                    var line = await BoundedMessages.ReadLineAsync(reader, readDeadline.Token, BoundedMessages.Limit);
                     ServiceResponse response;
                     try
                     {

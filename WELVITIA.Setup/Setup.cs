@@ -11,7 +11,7 @@ internal static class Setup
     private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, ".."));
     private static readonly string ServiceExecutable = Path.Combine(Root, "service", "WELVITIA.Service.exe");
     private static readonly string AppExecutable = Path.Combine(Root, "app", "WELVITIA.App.exe");
-    private static readonly string[] Names = ["WELVITIA", "WELVITIA-Tunnel"];
+    private static readonly string[] Names = [TunnelController.BrokerServiceName, TunnelController.TunnelServiceName];
 
     public static void Run(string[] args)
     {
@@ -30,7 +30,7 @@ internal static class Setup
     {
         using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + name);
         if (key is null) return;
-        var expected = "\"" + ServiceExecutable + "\"" + (name == "WELVITIA-Tunnel" ? " --native" : "");
+        var expected = "\"" + ServiceExecutable + "\"" + (name == TunnelController.TunnelServiceName ? " --native" : "");
         if (!string.Equals(key.GetValue("ImagePath") as string, expected, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException();
     }
 
@@ -77,17 +77,17 @@ internal static class Setup
         foreach (var path in new[] { ServiceExecutable, AppExecutable, Path.Combine(Root, "service", "tunnel.dll"), Path.Combine(Root, "service", "wintun.dll"), Path.Combine(Root, "app", "tunnel.dll") })
             if (!File.Exists(path)) throw new FileNotFoundException();
         SafeStorage.PrepareMachineDirectory(MachineStore.Root);
-        MachineStore.Initialize(Exists("WELVITIA") && File.Exists(MachineStore.OwnerPath) ? File.ReadAllText(MachineStore.OwnerPath).Trim() : InteractiveOwner());
+        MachineStore.Initialize(Exists(TunnelController.BrokerServiceName) && File.Exists(MachineStore.OwnerPath) ? File.ReadAllText(MachineStore.OwnerPath).Trim() : InteractiveOwner());
         foreach (var name in Names)
         {
-            var path = "\"" + ServiceExecutable + "\"" + (name == "WELVITIA-Tunnel" ? " --native" : "");
-            Sc([Exists(name) ? "config" : "create", name, "binPath=", path, "start=", name == "WELVITIA" ? "auto" : "demand", "obj=", "LocalSystem"]);
+            var path = "\"" + ServiceExecutable + "\"" + (name == TunnelController.TunnelServiceName ? " --native" : "");
+            Sc([Exists(name) ? "config" : "create", name, "binPath=", path, "start=", name == TunnelController.BrokerServiceName ? "auto" : "demand", "obj=", "LocalSystem"]);
             Sc(["sidtype", name, "unrestricted"]);
             Sc(["sdset", name, "D:(A;;GA;;;SY)(A;;GA;;;BA)(A;;CCLCSWLOCRRC;;;IU)"]);
-            Sc(["description", name, name == "WELVITIA" ? "VPN-RZ: управление защищённым соединением" : "VPN-RZ: защищённое соединение"]);
+            Sc(["description", name, name == TunnelController.BrokerServiceName ? "VPN-RZ: управление защищённым соединением" : "VPN-RZ: защищённое соединение"]);
             Sc(["failure", name, "reset=", "86400", "actions=", "restart/5000/restart/15000/restart/60000"]);
         }
-        using var controller = new ServiceController("WELVITIA");
+        using var controller = new ServiceController(TunnelController.BrokerServiceName);
         controller.Start();
         controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
     }

@@ -39,7 +39,7 @@ public static class PipePeer
         using var manager=OpenSCManager(null,null,1);
         if(manager.IsInvalid) throw new UnauthorizedAccessException("Service manager unavailable");
         // Access 4 is query-status only. No control rights are requested.
-        using var service=OpenService(manager,"WELVITIA",4);
+        using var service=OpenService(manager,TunnelController.BrokerServiceName,4);
         if(service.IsInvalid) throw new UnauthorizedAccessException("Service status unavailable");
         // Level 0 returns process info. State 4 means running. A stopped service reports process
         // 0, which would otherwise match nothing useful. The pipe server's PID must equal the

@@ -31,7 +31,7 @@ public static class ServiceClient
             using var reader=new StreamReader(pipe,Encoding.UTF8,true,-1,true);
             await BoundedMessages.WriteLineAsync(pipe,JsonSerializer.Serialize(request),timeout.Token);
             // Responses longer than 16384 characters are refused.
-            var line=await BoundedMessages.ReadLineAsync(reader,timeout.Token,16384);
+            var line=await BoundedMessages.ReadLineAsync(reader,timeout.Token,BoundedMessages.Limit);
             return JsonSerializer.Deserialize<ServiceResponse>(line)??throw new IOException("Invalid service response");
         }
         finally{await pipe.DisposeAsync();}

@@ -73,7 +73,7 @@ public sealed class TunnelController
         deadline.CancelAfter(TimeSpan.FromSeconds(3));
         try
         {
-            await using var stream = new NamedPipeClientStream(".", "ProtectedPrefix\\Administrators\\AmneziaWG\\WELVITIA-Tunnel", PipeDirection.InOut, PipeOptions.Asynchronous);
+            await using var stream = new NamedPipeClientStream(".", "ProtectedPrefix\\Administrators\\AmneziaWG\\" + TunnelServiceName, PipeDirection.InOut, PipeOptions.Asynchronous);
             await stream.ConnectAsync(deadline.Token);
             using var writer = new StreamWriter(stream, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
             await writer.WriteAsync("get=1\n\n".AsMemory(), deadline.Token);
