@@ -71,11 +71,10 @@ public sealed class Client : IDisposable
                                     string challenge, string code)
     {
         await api.ConfirmVerificationAsync(challenge, code);
-        // The email as typed is kept for the session, which lowercases and trims it.
-        var canonical = email;
         var response = await api.RegisterVerifiedAsync(email, password,
             challenge, Identity(email).PublicKey);
-        await AcceptSessionAsync(canonical, response);
+        // The email as typed is kept for the session, which lowercases and trims it.
+        await AcceptSessionAsync(email, response);
     }
 
     async Task AcceptSessionAsync(string email, JsonElement result)

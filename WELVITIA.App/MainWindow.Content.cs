@@ -267,7 +267,6 @@ public sealed partial class MainWindow
   private void Premium()
   {
     Add(Eyebrow("PREMIUM")); Add(Text("VPN-RZ Premium", 28, true));
-    var subscription = F(client.Account, "subscription");
     var hasPremium = HasPremium;
     // Nothing beyond the header is shown until the account has loaded, so a free or premium state
     // is never shown by mistake.
@@ -347,12 +346,12 @@ public sealed partial class MainWindow
         // Clearing the close text hides the button, so the download cannot be dismissed halfway.
         dialog.CloseButtonText = "";
         progress.Visibility = Visibility.Visible;
-        string? stage = null;
+        string? installerPath = null;
         try
         {
           message.Text = "Скачивание обновления…";
           var path = await updater.DownloadAsync(release, new Progress<double>(value => progress.Value = value));
-          stage = path;
+          installerPath = path;
           message.Text = "Проверка завершена. Подтвердите установку в Windows.";
           updater.LaunchVerifiedInstaller(release, path);
           dialog.Hide();
@@ -377,11 +376,11 @@ public sealed partial class MainWindow
         finally
         {
           // A successful install must never receive a "retry" surface first.
-          if (!exiting && stage is not null)
+          if (!exiting && installerPath is not null)
           {
             // The downloaded files are removed after a failed or cancelled install; errors while
             // deleting are ignored.
-            try { Directory.Delete(Path.GetDirectoryName(stage)!, true); } catch { }
+            try { Directory.Delete(Path.GetDirectoryName(installerPath)!, true); } catch { }
           }
           if (!exiting)
           {

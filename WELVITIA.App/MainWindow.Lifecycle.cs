@@ -64,9 +64,9 @@ public sealed partial class MainWindow
     {
       Alert(error.Message);
     }
-    catch (VpnApiException gateway)
+    catch (VpnApiException error)
     {
-      Alert(gateway.StatusCode switch
+      Alert(error.StatusCode switch
       {
         HttpStatusCode.Unauthorized =>
           "Проверьте почту и пароль. Если вход сохранён давно, войдите снова.",
@@ -99,7 +99,7 @@ public sealed partial class MainWindow
     notice.Message = message;
     notice.Severity = error ? InfoBarSeverity.Error : InfoBarSeverity.Informational;
     notice.IsOpen = true;
-    // New notices appear at the top. Without this, a user laid-out low on a
+    // New notices appear at the top. Without this, a user scrolled down a
     // long page never sees the reason for the action they just took.
     pageScroll.ChangeView(null, 0, null, true);
     if (!AppWindow.IsVisible) { Show(); }

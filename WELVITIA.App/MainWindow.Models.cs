@@ -16,7 +16,7 @@ public sealed partial class MainWindow
   /// Any index other than 1 or 2 is saved as "system", which ApplyTheme treats as the Windows
   /// default. After a failed save the page is drawn again from client.Preferences, as Toggle does.
   /// </summary>
-  private void SelectedThemeChanged(object sender, SelectionChangedEventArgs __)
+  private void SelectedThemeChanged(object sender, SelectionChangedEventArgs args)
   {
     try
     {

@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window
     SetTitleBar(windowTitleBar);
     UpdateTitleBarColors();
     // Changed can fire off the UI thread, so the update is queued onto the dispatcher.
-    client.Changed += () => DispatcherQueue.TryEnqueue((UpdateState));
+    client.Changed += () => DispatcherQueue.TryEnqueue(UpdateState);
     root.ActualThemeChanged += (_, _) =>
     {
       // Save typed text before Render throws away the boxes, so a theme switch does not wipe the
@@ -656,21 +656,21 @@ public sealed partial class MainWindow : Window
       {
         var hero = Math.Round((width - 16) * 2 / 3);
         var right = width - hero - 16;
-        var rowGap = (hero - 16) / 2;
+        var halfWidth = (hero - 16) / 2;
         var leftTop = Math.Max(Measure(0, hero), Measure(2, right));
         Place(0, 0, 0, hero, leftTop);
         Place(2, hero + 16, 0, right, leftTop);
 
         var current = Measure(1, hero);
-        var snapshotRow = Math.Max(Measure(3, rowGap), Measure(4, rowGap));
+        var snapshotRow = Math.Max(Measure(3, halfWidth), Measure(4, halfWidth));
         var serverHeight = Measure(5, right);
         var rightBottom = Math.Max(current + 16 + snapshotRow, serverHeight);
         // Stretches the current-server card so the left column ends level with the server card on
         // the right.
         current += rightBottom - current - 16 - snapshotRow;
         Place(1, 0, leftTop + 16, hero, current);
-        Place(3, 0, leftTop + current + 32, rowGap, snapshotRow);
-        Place(4, rowGap + 16, leftTop + current + 32, rowGap, snapshotRow);
+        Place(3, 0, leftTop + current + 32, halfWidth, snapshotRow);
+        Place(4, halfWidth + 16, leftTop + current + 32, halfWidth, snapshotRow);
         Place(5, hero + 16, leftTop + 16, right, rightBottom);
         return new Size(width, leftTop + 16 + rightBottom);
       }
