@@ -47,14 +47,14 @@ public static class NativeRuntime
     /// </summary>
     public static (string PublicKey,string PrivateKey) GenerateKeys()
     {
-        var generated=Marshal.GetDelegateForFunctionPointer<GenerateKeysDelegate>(NativeLibrary.GetExport(Library.Value,"WireGuardGenerateKeypair"));
+        var generate=Marshal.GetDelegateForFunctionPointer<GenerateKeysDelegate>(NativeLibrary.GetExport(Library.Value,"WireGuardGenerateKeypair"));
         var pub=new byte[32]; var priv=new byte[32];
         // Pinning keeps the GC from moving the buffers while native code writes into them.
         var pubHandle=GCHandle.Alloc(pub,GCHandleType.Pinned);
         var privHandle=GCHandle.Alloc(priv,GCHandleType.Pinned);
         // The private key has already been copied into an immutable string when the buffer is
         // zeroed. Only the byte array is wiped.
-        try { generated(pubHandle.AddrOfPinnedObject(),privHandle.AddrOfPinnedObject()); return(Convert.ToBase64String(pub),Convert.ToBase64String(priv)); }
+        try { generate(pubHandle.AddrOfPinnedObject(),privHandle.AddrOfPinnedObject()); return(Convert.ToBase64String(pub),Convert.ToBase64String(priv)); }
         finally { CryptographicOperations.ZeroMemory(priv); pubHandle.Free(); privHandle.Free(); }
     }
     /// <summary>
